@@ -190,7 +190,7 @@ static class Lic
         {
             { "key", code }, { "install", InstallId() }, { "product", "PRO" }, { "platform", "windows" }
         });
-        var req = (HttpWebRequest)WebRequest.Create("https://license-server.example/api/" + method);
+        var req = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("LAZER_LICENSE_SERVER") ?? "https://license-server.example/api/") + method);
         req.Method = "POST";
         req.ContentType = "application/json; charset=utf-8";
         req.Timeout = 15000; req.ReadWriteTimeout = 15000;
