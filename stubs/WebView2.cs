@@ -28,7 +28,7 @@ namespace Microsoft.Web.WebView2.Core
         }
     }
 
-    public class CoreWebView2WebResourceResponse { public Stream Content; public int StatusCode; public string ReasonPhrase; }
+    public class CoreWebView2WebResourceResponse { internal Stream Content; internal int StatusCode; internal string ReasonPhrase; }
     public class CoreWebView2WebResourceRequest { public string Uri { get; internal set; } }
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
     {
