@@ -95,7 +95,7 @@ class MainForm : Form
         string code = keyBox.Text;
         actBtn.Enabled = false; keyBox.Enabled = false;
         status.ForeColor = Col.MUT; status.Text = "Проверяю ключ…";
-        System.Threading.Tasks.Task.Run(new Func<Lic.Result>(delegate { return Lic.ActivateOnline(code); }))
+        System.Threading.Tasks.Task.Run(delegate { return Lic.ActivateOnline(code); })
             .ContinueWith(delegate(System.Threading.Tasks.Task<Lic.Result> t)
         {
             Lic.Result r = t.Result;
@@ -132,7 +132,7 @@ class MainForm : Form
         s.IsStatusBarEnabled = false;
 
         core.AddWebResourceRequestedFilter("https://app.lazer/*", CoreWebView2WebResourceContext.All);
-        core.WebResourceRequested += new EventHandler<CoreWebView2WebResourceRequestedEventArgs>(OnResource);
+        core.WebResourceRequested += OnResource;
         core.NavigationStarting += delegate(object o, CoreWebView2NavigationStartingEventArgs a)
         {
             try { Uri u = new Uri(a.Uri); if (u.Host != "app.lazer" && (u.Scheme == "http" || u.Scheme == "https")) { a.Cancel = true; System.Diagnostics.Process.Start(a.Uri); } }
@@ -146,8 +146,8 @@ class MainForm : Form
         Controls.Remove(loading);
         core.Navigate("https://app.lazer/index.html");
 
-        if (recheck) System.Threading.Tasks.Task.Run(new Func<string>(delegate { return Lic.Recheck(); }))
-            .ContinueWith(new Action<System.Threading.Tasks.Task<string>>(delegate(System.Threading.Tasks.Task<string> t)
+        if (recheck) System.Threading.Tasks.Task.Run(delegate { return Lic.Recheck(); })
+            .ContinueWith(delegate(System.Threading.Tasks.Task<string> t)
             {
                 if (!string.IsNullOrEmpty(t.Result))
                 {
@@ -155,7 +155,7 @@ class MainForm : Form
                     Lic.Result r = new Lic.Result(); r.State = Lic.INVALID; r.Message = t.Result;
                     ShowActivate(r);
                 }
-            }), System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+            }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     byte[] Decrypt()
