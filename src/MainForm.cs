@@ -183,10 +183,7 @@ class MainForm : Form
     {
         string p = new Uri(e.Request.Uri).AbsolutePath;
         if (p == "/" || p == "/index.html")
-        {
-            MemoryStream ms = new MemoryStream(html);
-            e.Response = env.CreateWebResourceResponse(ms, 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store");
-        }
+            e.Response = env.CreateWebResourceResponse(new MemoryStream(html), 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store");
         else e.Response = env.CreateWebResourceResponse(new MemoryStream(new byte[0]), 404, "Not Found", "");
     }
 }
